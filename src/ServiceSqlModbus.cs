@@ -115,6 +115,7 @@ namespace RybFermaPLCServer
             components = new System.ComponentModel.Container();
             ServiceName = "RybFermaPLCServer";
             AutoLog = false;
+            CanPauseAndContinue = true;
         }
 
         #region Create and Verify Dir

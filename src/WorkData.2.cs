@@ -724,9 +724,8 @@ namespace RybFermaPLCServer
             {
                 if (!Debug)
                 {
-                    // The port is opened for this one request and released by the using block;
-                    // another open handle on the same port makes Open throw, and that path is
-                    // logged and the row deleted.
+                    // The port is opened for this one request and released by the using block,
+                    // or before a bit write, which opens the port itself.
                     using (SerialPort port = new SerialPort(ComPort))
                     {
                         // configure serial port
@@ -781,7 +780,7 @@ namespace RybFermaPLCServer
                                     {
                                         _bitSetin = true;
                                         _newRegister = reg.Register;
-                                        _newNumBit = 0;
+                                        _newNumBit = reg.NumBit;
                                     }
                                     else if (reg.NumBit >= 16 && reg.NumBit <= 31)
                                     {
@@ -806,6 +805,7 @@ namespace RybFermaPLCServer
                                     // deleted.
                                     if (_bitSetin)
                                     {
+                                        port.Close();
                                         WriteBitModbus(reg.SlaveId, _newRegister, _newNumBit, reg.ValueBit);
                                     }
                                 }
@@ -901,9 +901,11 @@ namespace RybFermaPLCServer
                     master.Transport.ReadTimeout = ReadTimeout;
 
                     ushort[] regValues;
-                    // Reads four input registers starting at the target register; the values are
-                    // not used further here.
-                    regValues = master.ReadInputRegisters(slaveId, Register, 4);
+                    // Reads the target register, sets or clears bit NumBit, keeps the other bits
+                    // and writes the word back.
+                    regValues = master.ReadHoldingRegisters(slaveId, Register, 1);
+                    ushort mask = (ushort)(1 << NumBit);
+                    master.WriteSingleRegister(slaveId, Register, ValueBit ? (ushort)(regValues[0] | mask) : (ushort)(regValues[0] & ~mask));
                 }
             }
             catch (Exception e)

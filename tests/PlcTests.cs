@@ -50,6 +50,21 @@ namespace RybFermaPLCServer.Tests
         }
 
         [Fact]
+        public void BitWriteSetsAndClearsOneBitAndKeepsTheOthers()
+        {
+            Plant.Load("");
+            Plant.PlcWrite(400, 0x8001, 0, 0, 0x8001);
+            foreach (int valueBit in new[] { 1, 0 })
+            {
+                Plant.Sql("INSERT INTO writedata (slaveId, Register, TypeData, BitSeting, NumBit, ValueBit) VALUES "
+                    + string.Format("(1, 400, 0, 1, 3, {0}), (1, 400, 0, 1, 53, {0})", valueBit));
+                WorkData.ReadSql_To_WriteModbus();
+                Assert.Equal(valueBit == 1 ? new ushort[] { 0x8009, 0, 0, 0x8021 } : new ushort[] { 0x8001, 0, 0, 0x8001 }, Plant.PlcRead(400, 4));
+            }
+            Assert.Equal(0, Plant.WritedataCount());
+        }
+
+        [Fact]
         public void StopDrainsTheWriteQueue()
         {
             Plant.Load("");

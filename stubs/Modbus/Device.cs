@@ -1,5 +1,5 @@
 // Stands in for NModbus4's Modbus.Device: a Modbus master on a serial line, RTU or ASCII, with the
-// requests that the service sends (function codes 03, 04, 06 and 16).
+// requests that the service sends (function codes 03, 06 and 16).
 using System.IO;
 using Modbus.IO;
 
@@ -9,7 +9,6 @@ namespace Modbus.Device
     {
         ModbusSerialTransport Transport { get; }
         ushort[] ReadHoldingRegisters(byte slaveAddress, ushort startAddress, ushort numberOfPoints);
-        ushort[] ReadInputRegisters(byte slaveAddress, ushort startAddress, ushort numberOfPoints);
         void WriteSingleRegister(byte slaveAddress, ushort registerAddress, ushort value);
         void WriteMultipleRegisters(byte slaveAddress, ushort startAddress, ushort[] data);
     }
@@ -35,12 +34,13 @@ namespace Modbus.Device
 
         public ushort[] ReadHoldingRegisters(byte slaveAddress, ushort startAddress, ushort numberOfPoints)
         {
-            return ReadRegisters(3, slaveAddress, startAddress, numberOfPoints);
-        }
-
-        public ushort[] ReadInputRegisters(byte slaveAddress, ushort startAddress, ushort numberOfPoints)
-        {
-            return ReadRegisters(4, slaveAddress, startAddress, numberOfPoints);
+            byte[] reply = Transport.UnicastMessage(slaveAddress, Pdu(3, startAddress, numberOfPoints, 0));
+            if (reply[2] != 2 * numberOfPoints || reply.Length != 3 + 2 * numberOfPoints)
+                throw new IOException("Modbus reply with a wrong register count");
+            ushort[] registers = new ushort[numberOfPoints];
+            for (int i = 0; i < numberOfPoints; i++)
+                registers[i] = (ushort)(reply[3 + 2 * i] << 8 | reply[4 + 2 * i]);
+            return registers;
         }
 
         public void WriteSingleRegister(byte slaveAddress, ushort registerAddress, ushort value)
@@ -59,17 +59,6 @@ namespace Modbus.Device
                 pdu[7 + 2 * i] = (byte)data[i];
             }
             CheckEcho(Transport.UnicastMessage(slaveAddress, pdu), pdu);
-        }
-
-        private ushort[] ReadRegisters(byte function, byte slaveAddress, ushort startAddress, ushort numberOfPoints)
-        {
-            byte[] reply = Transport.UnicastMessage(slaveAddress, Pdu(function, startAddress, numberOfPoints, 0));
-            if (reply[2] != 2 * numberOfPoints || reply.Length != 3 + 2 * numberOfPoints)
-                throw new IOException("Modbus reply with a wrong register count");
-            ushort[] registers = new ushort[numberOfPoints];
-            for (int i = 0; i < numberOfPoints; i++)
-                registers[i] = (ushort)(reply[3 + 2 * i] << 8 | reply[4 + 2 * i]);
-            return registers;
         }
 
         /// <summary>Function code, two big-endian words, then room for extra bytes.</summary>

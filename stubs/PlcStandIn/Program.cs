@@ -1,5 +1,5 @@
 // Stands in for the fish farm's PLC, a device: a Modbus slave on one end of the virtual serial
-// line. It answers read holding/input registers (03, 04), write single register (06) and write
+// line. It answers read holding registers (03), write single register (06) and write
 // multiple registers (16) from one register table, in the framing (RTU or ASCII) that each
 // request came in; other functions get an exception reply, and other slave addresses silence.
 // Usage: mono PlcStandIn.exe PORT SLAVE[,SLAVE...] [REGISTER=VALUE ...]
@@ -65,7 +65,6 @@ namespace PlcStandIn
                 switch (function)
                 {
                     case 3:
-                    case 4:
                         byte[] reply = new byte[3 + 2 * value];
                         reply[0] = request[0];
                         reply[1] = function;
