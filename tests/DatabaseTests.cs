@@ -14,7 +14,7 @@ namespace RybFermaPLCServer.Tests
 
             service.StartService();
             Assert.Equal("1=0,0,0,0 3=0,0,0,0", Plant.Readdata());
-            Assert.Equal(0, Plant.WritedataCount());
+            Assert.Equal(0, WorkData.CountWRITEDATA());
             Assert.Contains("Start server RybFermaPLCServer [OnStart]", Plant.Log("RybFermaService.log"));
             service.StopService();
         }
@@ -26,13 +26,13 @@ namespace RybFermaPLCServer.Tests
             Plant.Sql("INSERT INTO readdata (id, Value) VALUES (1, 5); INSERT INTO writedata (id) VALUES (1)");
             WorkData.SqlClearData();
             Assert.Equal("1=5,0,0,0", Plant.Readdata());
-            Assert.Equal(0, Plant.WritedataCount());
+            Assert.Equal(0, WorkData.CountWRITEDATA());
 
             Plant.Sql("INSERT INTO writedata (id, slaveId, Register, TypeData, Value, Value2) VALUES (1, 1, 100, 2, 7, 8)");
             WorkData.ReadModbus_To_WriteSql();
             WorkData.ReadSql_To_WriteModbus();
             Assert.Equal("1=7,8,0,0", Plant.Readdata());
-            Assert.Equal(0, Plant.WritedataCount());
+            Assert.Equal(0, WorkData.CountWRITEDATA());
             Assert.Equal("", Plant.Log("Error_RybFermaPLCServer.log"));
         }
 

@@ -65,15 +65,6 @@ namespace RybFermaPLCServer.Tests
             }
         }
 
-        public static int WritedataCount()
-        {
-            using (MySqlConnection conn = new MySqlConnection(WorkData.ConnStrSQL))
-            {
-                conn.Open();
-                return Convert.ToInt32(new MySqlCommand("SELECT count(*) FROM writedata", conn).ExecuteScalar());
-            }
-        }
-
         /// <summary>readdata as "id=Value,Value2,Value3,Value4" rows, by id.</summary>
         public static string Readdata()
         {

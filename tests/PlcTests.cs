@@ -46,7 +46,7 @@ namespace RybFermaPLCServer.Tests
             Assert.Equal(new ushort[] { 2, 3, 0 }, Plant.PlcRead(310, 3));
             Assert.Equal(new ushort[] { 4, 5, 6, 7, 0 }, Plant.PlcRead(320, 5));
             Assert.Equal(new ushort[] { 8, 0 }, Plant.PlcRead(330, 2));
-            Assert.Equal(0, Plant.WritedataCount());
+            Assert.Equal(0, WorkData.CountWRITEDATA());
         }
 
         [Fact]
@@ -61,7 +61,7 @@ namespace RybFermaPLCServer.Tests
                 WorkData.ReadSql_To_WriteModbus();
                 Assert.Equal(valueBit == 1 ? new ushort[] { 0x8009, 0, 0, 0x8021 } : new ushort[] { 0x8001, 0, 0, 0x8001 }, Plant.PlcRead(400, 4));
             }
-            Assert.Equal(0, Plant.WritedataCount());
+            Assert.Equal(0, WorkData.CountWRITEDATA());
         }
 
         [Fact]
@@ -74,7 +74,7 @@ namespace RybFermaPLCServer.Tests
 
             service.StopService();
             Assert.Equal(new ushort[] { 77 }, Plant.PlcRead(340, 1));
-            Assert.Equal(0, Plant.WritedataCount());
+            Assert.Equal(0, WorkData.CountWRITEDATA());
             Assert.Contains("Stop server RybFermaPLCServer [onStop]", Plant.Log("RybFermaService.log"));
         }
 
