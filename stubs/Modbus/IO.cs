@@ -68,7 +68,7 @@ namespace Modbus.IO
     {
         public ModbusRtuTransport(IStreamResource streamResource) : base(streamResource) { }
 
-        public static ushort Crc16(byte[] data, int count)
+        private static ushort Crc16(byte[] data, int count)
         {
             ushort crc = 0xFFFF;
             for (int i = 0; i < count; i++)
@@ -125,7 +125,7 @@ namespace Modbus.IO
     {
         public ModbusAsciiTransport(IStreamResource streamResource) : base(streamResource) { }
 
-        public static byte Lrc(byte[] data)
+        private static byte Lrc(byte[] data)
         {
             byte sum = 0;
             foreach (byte b in data)
