@@ -20,10 +20,9 @@ namespace RybFermaPLCServer
 
             try
             {
-                // The XPath starts with "//", so it searches the whole document rather than only
-                // under appSettings; the first matching add element anywhere wins. A key
-                // containing a quote breaks the expression and returns "".
-                XmlElement addElem = (XmlElement)appSettingsNode.SelectSingleNode(string.Format("//add[@key='{0}']", key));
+                // Only the add elements directly under appSettings are searched. A key containing
+                // a quote breaks the expression and returns "".
+                XmlElement addElem = (XmlElement)appSettingsNode.SelectSingleNode(string.Format("add[@key='{0}']", key));
 
                 if (addElem != null)
                 {

@@ -151,6 +151,8 @@ namespace RybFermaPLCServer
         #endregion
 
         private System.Timers.Timer timer;
+        // Held by a tick and by the stop, so the two never run at the same time.
+        private readonly object timerLock = new object();
 
         public ServiceSQL()
         {
@@ -196,8 +198,7 @@ namespace RybFermaPLCServer
             }
         }
         /// <summary>
-        /// Any previous timer is dropped and a new one is built, so this method can also recreate
-        /// the timer after OnStop has set it to null.
+        /// Any previous timer is dropped and a new one is built.
         /// </summary>
         private void StartTimerWorks()
         {
@@ -210,20 +211,22 @@ namespace RybFermaPLCServer
         }
         protected void OnTimer(object sender, ElapsedEventArgs args)
         {
-            try
+            lock (timerLock)
             {
-                // The timer is disabled for the length of one cycle, so ticks never overlap even
-                // when a Modbus exchange runs longer than the interval.
-                timer.Enabled = false;
-                WorkData.ReadModbus_To_WriteSql();
-                WorkData.ReadSql_To_WriteModbus();
-            }
-            finally
-            {
-                // If OnStop has cleared the timer while a tick was running, this line starts a new
-                // timer, which can keep the cycle going after a stop.
-                if (timer != null) timer.Enabled = true;
-                else StartTimerWorks();
+                // A tick that waited for OnStop finds the timer cleared and runs no cycle.
+                if (timer == null) return;
+                try
+                {
+                    // The timer is disabled for the length of one cycle, so ticks never overlap even
+                    // when a Modbus exchange runs longer than the interval.
+                    timer.Enabled = false;
+                    WorkData.ReadModbus_To_WriteSql();
+                    WorkData.ReadSql_To_WriteModbus();
+                }
+                finally
+                {
+                    if (timer != null) timer.Enabled = true;
+                }
             }
         }
 
@@ -231,24 +234,27 @@ namespace RybFermaPLCServer
         {
             try
             {
-                try
+                lock (timerLock)
                 {
-                    // The write queue is drained before stopping, with at most 501 passes, so
-                    // values sent from the database are not lost. Writes that keep failing cannot
-                    // hold up the stop for ever.
-                    int _CountWRITEDATA = WorkData.CountWRITEDATA();
-                    int i = 0;
-                    while ((_CountWRITEDATA != 0) && (i <= 500))
+                    try
                     {
-                        WorkData.ReadSql_To_WriteModbus();
-                        _CountWRITEDATA = WorkData.CountWRITEDATA();
-                        i++;
-                    }
+                        // A running tick ends and the timer is stopped first; then the write queue
+                        // is drained, with at most 501 passes, so values sent from the database are
+                        // not lost. Writes that keep failing cannot hold up the stop for ever.
+                        if (timer != null) timer.Stop();
+                        int _CountWRITEDATA = WorkData.CountWRITEDATA();
+                        int i = 0;
+                        while ((_CountWRITEDATA != 0) && (i <= 500))
+                        {
+                            WorkData.ReadSql_To_WriteModbus();
+                            _CountWRITEDATA = WorkData.CountWRITEDATA();
+                            i++;
+                        }
 
-                    WorkData.AddLog("Stop server RybFermaPLCServer [onStop]");
-                    if (timer != null) timer.Stop();
+                        WorkData.AddLog("Stop server RybFermaPLCServer [onStop]");
+                    }
+                    finally { timer = null; }
                 }
-                finally { timer = null; }
             }
             catch (Exception e)
             {

@@ -860,13 +860,15 @@ namespace RybFermaPLCServer
             try
             {
                 string myConnectionString = WorkData.ConnStrSQL;
-                MySqlConnection conn = new MySqlConnection(myConnectionString);
-                conn.Open();
-                string sqlCommand = "DELETE FROM writedata WHERE idwritedata=@IdWritedata";
-                MySqlCommand myCommand = new MySqlCommand(sqlCommand, conn);
-                myCommand.Parameters.AddWithValue("@IdWritedata", regIdWritedata);
-                myCommand.ExecuteNonQuery();
-                conn.Close();
+                using (MySqlConnection conn = new MySqlConnection(myConnectionString))
+                {
+                    conn.Open();
+                    string sqlCommand = "DELETE FROM writedata WHERE idwritedata=@IdWritedata";
+                    MySqlCommand myCommand = new MySqlCommand(sqlCommand, conn);
+                    myCommand.Parameters.AddWithValue("@IdWritedata", regIdWritedata);
+                    myCommand.ExecuteNonQuery();
+                    conn.Close();
+                }
             }
             catch (Exception e)
             {
@@ -923,16 +925,18 @@ namespace RybFermaPLCServer
             try
             {
                 string myConnectionString = WorkData.ConnStrSQL;
-                MySqlConnection conn = new MySqlConnection(myConnectionString);
-                conn.Open();
-                string sqlCommand = "";
-                if (Debug)
-                    sqlCommand = "DELETE FROM writedata; TRUNCATE writedata;";
-                else
-                    sqlCommand = "DELETE FROM readdata; DELETE FROM writedata; TRUNCATE writedata;";
-                MySqlCommand myCommand = new MySqlCommand(sqlCommand, conn);
-                myCommand.ExecuteNonQuery();
-                conn.Close();
+                using (MySqlConnection conn = new MySqlConnection(myConnectionString))
+                {
+                    conn.Open();
+                    string sqlCommand = "";
+                    if (Debug)
+                        sqlCommand = "DELETE FROM writedata; TRUNCATE writedata;";
+                    else
+                        sqlCommand = "DELETE FROM readdata; DELETE FROM writedata; TRUNCATE writedata;";
+                    MySqlCommand myCommand = new MySqlCommand(sqlCommand, conn);
+                    myCommand.ExecuteNonQuery();
+                    conn.Close();
+                }
             }
             catch (Exception e)
             {
@@ -969,28 +973,29 @@ namespace RybFermaPLCServer
             try
             {
                 string myConnectionString = WorkData.ConnStrSQL;
-                MySqlConnection conn = new MySqlConnection(myConnectionString);
-
-                conn.Open();
-                string sqlCommand = "UPDATE readdata SET Value=@Value, Value2=@Value2, Value3=@Value3, Value4=@Value4 WHERE id = @Id";
-                MySqlCommand myCommand = new MySqlCommand(sqlCommand, conn);
-                myCommand.Parameters.AddWithValue("@Value", reg.Value);
-                myCommand.Parameters.AddWithValue("@Value2", reg.Value2);
-                myCommand.Parameters.AddWithValue("@Value3", reg.Value3);
-                myCommand.Parameters.AddWithValue("@Value4", reg.Value4);
-                myCommand.Parameters.AddWithValue("@Id", reg.Id);
-                if (myCommand.ExecuteNonQuery() == 0)
+                using (MySqlConnection conn = new MySqlConnection(myConnectionString))
                 {
-                    sqlCommand = "INSERT INTO readdata (Id,Value,Value2,Value3,Value4) VALUES(@Id,@Value,@Value2,@Value3,@Value4)";
-                    myCommand = new MySqlCommand(sqlCommand, conn);
-                    myCommand.Parameters.AddWithValue("@Id", reg.Id);
+                    conn.Open();
+                    string sqlCommand = "UPDATE readdata SET Value=@Value, Value2=@Value2, Value3=@Value3, Value4=@Value4 WHERE id = @Id";
+                    MySqlCommand myCommand = new MySqlCommand(sqlCommand, conn);
                     myCommand.Parameters.AddWithValue("@Value", reg.Value);
                     myCommand.Parameters.AddWithValue("@Value2", reg.Value2);
                     myCommand.Parameters.AddWithValue("@Value3", reg.Value3);
                     myCommand.Parameters.AddWithValue("@Value4", reg.Value4);
-                    myCommand.ExecuteNonQuery();
+                    myCommand.Parameters.AddWithValue("@Id", reg.Id);
+                    if (myCommand.ExecuteNonQuery() == 0)
+                    {
+                        sqlCommand = "INSERT INTO readdata (Id,Value,Value2,Value3,Value4) VALUES(@Id,@Value,@Value2,@Value3,@Value4)";
+                        myCommand = new MySqlCommand(sqlCommand, conn);
+                        myCommand.Parameters.AddWithValue("@Id", reg.Id);
+                        myCommand.Parameters.AddWithValue("@Value", reg.Value);
+                        myCommand.Parameters.AddWithValue("@Value2", reg.Value2);
+                        myCommand.Parameters.AddWithValue("@Value3", reg.Value3);
+                        myCommand.Parameters.AddWithValue("@Value4", reg.Value4);
+                        myCommand.ExecuteNonQuery();
+                    }
+                    conn.Close();
                 }
-                conn.Close();
             }
             catch (Exception e)
             {

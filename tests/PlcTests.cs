@@ -1,3 +1,4 @@
+using System.Threading;
 using Xunit;
 
 namespace RybFermaPLCServer.Tests
@@ -76,6 +77,22 @@ namespace RybFermaPLCServer.Tests
             Assert.Equal(new ushort[] { 77 }, Plant.PlcRead(340, 1));
             Assert.Equal(0, WorkData.CountWRITEDATA());
             Assert.Contains("Stop server RybFermaPLCServer [onStop]", Plant.Log("RybFermaService.log"));
+        }
+
+        [Fact]
+        public void StopDuringATickWaitsForItAndEndsTheCycles()
+        {
+            // Each tick waits 600 ms on the silent slave 9, so the stop comes while one runs.
+            Plant.Load(Plant.Reg(1, "True", 9, 200, 1, 0), "TimerIntervalPLC=50", "ReadTimeoutPLC=600");
+            TestService service = Plant.Service();
+            service.StartService();
+            Thread.Sleep(400);
+
+            service.StopService();
+            Assert.Contains("Ошибка ReadModbusRegister", Plant.Log("Error_RybFermaPLCServer.log"));
+            Plant.Sql("INSERT INTO writedata (slaveId, Register, TypeData, Value) VALUES (1, 350, 1, 78)");
+            Thread.Sleep(1500);
+            Assert.Equal(1, WorkData.CountWRITEDATA());
         }
 
         [Fact]
