@@ -84,8 +84,8 @@ namespace RybFermaPLCServer
     /// </summary>
     public class ModbusDataWrite
     {
-        int _Id;                    // ID из writedata
-        int _Id2;                   // ID writedata
+        int _IdWritedata;           // ID из writedata
+        int _Id;                    // ID writedata
         byte _slaveId;              // модбас адрес ведомого
         ushort _Register;           // modbus holding register для записи
         TypeDataPLC _TypeData;      // тип данных
@@ -97,12 +97,8 @@ namespace RybFermaPLCServer
         ushort _NumBit;             // для записи бита - номер бита
         bool _ValueBit;             // для записи бита - значение бита
 
-        /// <summary>
-        /// IdWritedata and Id are stored in _Id and _Id2 respectively, so the property names do not
-        /// line up with the field names.
-        /// </summary>
-        public int IdWritedata { get { return _Id; } set { _Id = value; } }
-        public int Id { get { return _Id2; } set { _Id2 = value; } }
+        public int IdWritedata { get { return _IdWritedata; } set { _IdWritedata = value; } }
+        public int Id { get { return _Id; } set { _Id = value; } }
         public byte SlaveId { get { return _slaveId; } set { _slaveId = value; } }
         public ushort Register { get { return _Register; } set { _Register = value; } }
         public TypeDataPLC TypeData { get { return _TypeData; } set { _TypeData = value; } }
