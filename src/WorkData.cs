@@ -859,8 +859,7 @@ namespace RybFermaPLCServer
         {//Удаляет данные в writedata
             try
             {
-                string myConnectionString = WorkData.ConnStrSQL;
-                using (MySqlConnection conn = new MySqlConnection(myConnectionString))
+                using (MySqlConnection conn = new MySqlConnection(ConnStrSQL))
                 {
                     conn.Open();
                     string sqlCommand = "DELETE FROM writedata WHERE idwritedata=@IdWritedata";
@@ -902,10 +901,9 @@ namespace RybFermaPLCServer
 
                     master.Transport.ReadTimeout = ReadTimeout;
 
-                    ushort[] regValues;
                     // Reads the target register, sets or clears bit NumBit, keeps the other bits
                     // and writes the word back.
-                    regValues = master.ReadHoldingRegisters(slaveId, Register, 1);
+                    ushort[] regValues = master.ReadHoldingRegisters(slaveId, Register, 1);
                     ushort mask = (ushort)(1 << NumBit);
                     master.WriteSingleRegister(slaveId, Register, ValueBit ? (ushort)(regValues[0] | mask) : (ushort)(regValues[0] & ~mask));
                 }
@@ -924,8 +922,7 @@ namespace RybFermaPLCServer
         {
             try
             {
-                string myConnectionString = WorkData.ConnStrSQL;
-                using (MySqlConnection conn = new MySqlConnection(myConnectionString))
+                using (MySqlConnection conn = new MySqlConnection(ConnStrSQL))
                 {
                     conn.Open();
                     string sqlCommand = "";
@@ -972,8 +969,7 @@ namespace RybFermaPLCServer
         {
             try
             {
-                string myConnectionString = WorkData.ConnStrSQL;
-                using (MySqlConnection conn = new MySqlConnection(myConnectionString))
+                using (MySqlConnection conn = new MySqlConnection(ConnStrSQL))
                 {
                     conn.Open();
                     string sqlCommand = "UPDATE readdata SET Value=@Value, Value2=@Value2, Value3=@Value3, Value4=@Value4 WHERE id = @Id";
